@@ -8,6 +8,8 @@ using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.XR;
 using UnityEngine.XR;
 
+[assembly: MelonInfo(typeof(YujiMod.Core), "YujiMod", "1.0.0", null)]
+
 namespace YujiMod
 {
     public class Core : MelonMod
