@@ -127,7 +127,6 @@ namespace YujiMod.Example
 
         private int Do(string[] w)
         {
-            string rest = string.Join(" ", w.Skip(1));
             switch (w[0])
             {
                 case "press":
@@ -149,6 +148,7 @@ namespace YujiMod.Example
                 case "wait":
                     return w.Length == 2 && float.TryParse(w[1], out float s) && s >= 0f ? (int)Math.Round(s / FrameTime) : Fail(Usage);
                 case "show":
+                    string rest = string.Join(" ", w.Skip(1));
                     GameObject[] found = Named(rest);
                     if (found.Length == 0) return Fail("no object named " + rest);
                     foreach (GameObject g in found) Console.WriteLine(Describe(g));
