@@ -1091,6 +1091,7 @@ namespace YujiMod
             return bloodMat;
         }
 
+        private readonly Dictionary<Color, Material> effectMats = new Dictionary<Color, Material>();
         private Material MakeMat(Color c)
         {
             // reuse the shader found for the blood material
@@ -1098,7 +1099,10 @@ namespace YujiMod
             // Null means no shader was found. SpawnBurst then falls back to GetBloodMat, and
             // MakeBolt keeps the default material.
             if (unlitShader == null) return null;
-            return new Material(unlitShader) { color = c };
+            // One material per colour is made and cached, like the blood material, and every
+            // effect of that colour shares it.
+            if (!effectMats.TryGetValue(c, out Material m) || m == null) effectMats[c] = m = new Material(unlitShader) { color = c };
+            return m;
         }
     }
 }
