@@ -226,7 +226,7 @@ namespace YujiMod
             // Keyboard and HVR are read before the hands so that the hands use this frame's state.
             Safe("keyboard", ReadKeyboard);
             Safe("hvr", UpdateHvr);
-            foreach (Hand h in hands) { Hand hh = h; Safe(h.right ? "handR" : "handL", () => UpdateHand(hh)); }
+            foreach (Hand h in hands) Safe(h.right ? "handR" : "handL", () => UpdateHand(h));
             // These run after the hands, so effects from this frame's punches advance in the same
             // frame.
             Safe("pending", UpdatePending);
@@ -662,11 +662,10 @@ namespace YujiMod
             // The 0.14m hit sphere sits 0.1m ahead of the hand along its rotation.
             Vector3 center = pos + rot * (Vector3.forward * PunchForward);
 
-            Collider[] hits = Physics.OverlapSphere(center, PunchRadius);
             Rigidbody target = null;
             float best = float.MaxValue;
             Vector3 point = center;
-            foreach (Collider c in hits)
+            foreach (Collider c in Physics.OverlapSphere(center, PunchRadius))
             {
                 Rigidbody rb = c.attachedRigidbody;
                 if (rb == null || !IsEnemy(rb)) continue;
@@ -883,8 +882,7 @@ namespace YujiMod
 
         private bool IsGrabbableObject(Rigidbody rb)
         {
-            Component[] comps = rb.GetComponents<Component>();
-            foreach (Component c in comps)
+            foreach (Component c in rb.GetComponents<Component>())
             {
                 if (c == null) continue;
                 // The match is on the component's string form, not its type.
@@ -996,8 +994,7 @@ namespace YujiMod
             // plain boost.
             if (w.sharp && UnityEngine.Random.value < SharpCutChance)
             {
-                int cut = SeverJoints(target);
-                what = "cut(" + cut + ")";
+                what = "cut(" + SeverJoints(target) + ")";
             }
             else if (!w.sharp && UnityEngine.Random.value < WeaponFlashChance)
             {
@@ -1016,8 +1013,7 @@ namespace YujiMod
             int n = 0;
             // Only character and configurable joints on the hit body itself are removed; the
             // return value is how many.
-            Joint[] joints = rb.GetComponents<Joint>();
-            foreach (Joint j in joints)
+            foreach (Joint j in rb.GetComponents<Joint>())
             {
                 if (j == null) continue;
                 if (j.TryCast<CharacterJoint>() != null || j.TryCast<ConfigurableJoint>() != null)
