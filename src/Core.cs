@@ -24,9 +24,6 @@ namespace YujiMod
         private const float GlowLightRange = 1.2f;
         private const float PunchMinSpeed = 1.5f;
         private const float PunchRadius = 0.14f;
-        /// <summary>
-        /// This also sets the flicker amplitude for hands and imbued props.
-        /// </summary>
         private const float PunchForward = 0.1f;
         private const float PunchCooldown = 0.5f;
         private const float PunchBase = 2.5f;
@@ -36,9 +33,6 @@ namespace YujiMod
         private const float BlackFlashMin = 0f;
         private const float BlackFlashMax = 1.5f;
         private const float BlackFlashForce = 35f;
-        /// <summary>
-        /// This also sets the base level of those flickers.
-        /// </summary>
         private const float BlackFlashRadius = 0.9f;
         /// <summary>
         /// Each Black Flash punch pushes the series end this far ahead.
@@ -78,7 +72,7 @@ namespace YujiMod
             public bool glowScanned;
             public Transform glowRoot;
             public List<GlowMat> glowMats = new List<GlowMat>();
-            public Color glowColor = new Color(0.25f, 0.55f, 1f);
+            public Color glowColor = CursedBlue;
             public GameObject lightGo;
             public Light light;
             public float nextPunch;
@@ -545,9 +539,8 @@ namespace YujiMod
             if (active || h.glowShown)
             {
                 // Base 0.9 plus 0.1 times a sine, so the glow swings between 80% and 100% of its
-                // level. Changing BlackFlashRadius or PunchForward changes this flicker too.
-                float flicker = active ? BlackFlashRadius + PunchForward *
-                    Mathf.Sin(Time.time * 25f) : 1f;
+                // level.
+                float flicker = active ? 0.9f + 0.1f * Mathf.Sin(Time.time * 25f) : 1f;
                 ApplyGlow(h, h.glow * flicker);
                 h.glowShown = active;
             }
@@ -736,7 +729,7 @@ namespace YujiMod
             // Adding 0.15 up before normalising tilts the blast slightly upward.
             Impact(point, dir + Vector3.up * 0.15f, BlackFlashForce, BlackFlashRadius);
             SpawnBurst(point, 1.1f, MakeMat(new Color(0.9f, 0.05f, 0.05f)));
-            SpawnBurst(point, DivergentRadius, MakeMat(Color.black));
+            SpawnBurst(point, 0.6f, MakeMat(Color.black));
             SpawnLightning(point, dir);
         }
 
@@ -936,8 +929,7 @@ namespace YujiMod
                     continue;
                 }
                 // cursed energy flickers while imbued
-                float flicker = BlackFlashRadius + PunchForward *
-                    Mathf.Sin(Time.time * 20f);
+                float flicker = 0.9f + 0.1f * Mathf.Sin(Time.time * 20f);
                 ApplyGlowTo(w.mats, CursedBlue, 0.8f * flicker);
                 // track motion so speed/direction are usable
                 Vector3 com = w.rb.worldCenterOfMass;
