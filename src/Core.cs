@@ -496,19 +496,19 @@ namespace YujiMod
             bool hTrig, hGrip, hSec, hStk;
             ReadHvr(h, out hTrig, out hGrip, out hSec, out hStk);
             // The three sources are OR'ed: any of them pressing counts.
-            bool ptrTrig = hTrig | isTrig | h.xTrig;
-            bool ptrGrip = hGrip | isGrip | h.xGrip;
-            bool ptrSec = hSec | isSec | h.xSec;
-            bool ptrStk = hStk | isStk | h.xStk;
+            bool trig = hTrig | isTrig | h.xTrig;
+            bool grip = hGrip | isGrip | h.xGrip;
+            bool sec = hSec | isSec | h.xSec;
+            bool stk = hStk | isStk | h.xStk;
             // The label names the first active source in HVR, IS, XR order.
-            LogEdge(h, "trigger", ptrTrig, ref h.dTrig, hTrig ? "HVR" : isTrig ? "IS" : "XR");
-            LogEdge(h, "grip", ptrGrip, ref h.dGrip, hGrip ? "HVR" : isGrip ? "IS" : "XR");
-            LogEdge(h, "B/Y", ptrSec, ref h.dSec, hSec ? "HVR" : isSec ? "IS" : "XR");
-            LogEdge(h, "stick", ptrStk, ref h.dStk, hStk ? "HVR" : isStk ? "IS" : "XR");
-            bool fist = (ptrGrip && ptrTrig) || (h.right && kbF);
+            LogEdge(h, "trigger", trig, ref h.dTrig, hTrig ? "HVR" : isTrig ? "IS" : "XR");
+            LogEdge(h, "grip", grip, ref h.dGrip, hGrip ? "HVR" : isGrip ? "IS" : "XR");
+            LogEdge(h, "B/Y", sec, ref h.dSec, hSec ? "HVR" : isSec ? "IS" : "XR");
+            LogEdge(h, "stick", stk, ref h.dStk, hStk ? "HVR" : isStk ? "IS" : "XR");
+            bool fist = (grip && trig) || (h.right && kbF);
             // && binds tighter than ||, so this is (B/Y held and trigger released) or G on the
             // keyboard for the right hand; G works even with the trigger held.
-            bool combo = ptrSec && !ptrTrig || (h.right && kbG);
+            bool combo = sec && !trig || (h.right && kbG);
             // glowStart is set only on the rising edge, and Black Flash timing is measured from
             // it.
             if (fist && !h.fist) { h.glowStart = Time.time; LoggerInstance.Msg("[glow] " + (h.right ? "Right" : "Left") + " ON"); }
@@ -661,7 +661,7 @@ namespace YujiMod
             foreach (Collider c in Physics.OverlapSphere(center, PunchRadius))
             {
                 Rigidbody rb = c.attachedRigidbody;
-                if (rb == null || !IsEnemy(rb)) continue;
+                if (rb == null || !IsOutsideRig(rb)) continue;
                 if (punchCd.TryGetValue(rb.GetInstanceID(), out float until) && Time.time < until)
                     continue;
                 float d = (rb.worldCenterOfMass - center).sqrMagnitude;
@@ -741,7 +741,7 @@ namespace YujiMod
             foreach (Collider c in Physics.OverlapSphere(center, radius))
             {
                 Rigidbody rb = c.attachedRigidbody;
-                if (rb == null || !IsEnemy(rb) || !hitSet.Add(rb.GetInstanceID())) continue;
+                if (rb == null || !IsOutsideRig(rb) || !hitSet.Add(rb.GetInstanceID())) continue;
                 float dist = (rb.worldCenterOfMass - center).magnitude;
                 // Falloff runs from 1 at the centre to 0.5 at the edge. For a Black Flash, a body
                 // 0.45m out gets 35 × 0.75 = 26.25 m/s.
@@ -832,7 +832,7 @@ namespace YujiMod
             foreach (Collider c in Physics.OverlapSphere(center, ImbueReach))
             {
                 Rigidbody rb = c.attachedRigidbody;
-                if (rb == null || !IsEnemy(rb)) continue;
+                if (rb == null || !IsOutsideRig(rb)) continue;
                 // Distance is measured to the collider's bounds, not to the centre of mass.
                 float d = (c.bounds.ClosestPoint(center) - center).sqrMagnitude;
                 if (d < fallbackD) { fallbackD = d; fallback = rb; }
@@ -959,7 +959,7 @@ namespace YujiMod
                     {
                         Rigidbody rb = c.attachedRigidbody;
                         // The prop itself and anything on the player's rig are skipped.
-                        if (rb == null || rb == w.rb || !IsEnemy(rb)) continue;
+                        if (rb == null || rb == w.rb || !IsOutsideRig(rb)) continue;
                         int id = rb.GetInstanceID();
                         if (weaponCd.TryGetValue(id, out float until) && Time.time < until) continue;
                         // The cooldown is keyed by the target alone, so all props share it: a body
@@ -1047,7 +1047,7 @@ namespace YujiMod
             }
         }
 
-        private bool IsEnemy(Rigidbody rb)
+        private bool IsOutsideRig(Rigidbody rb)
         {
             Camera cam = Camera.main;
             // Anything not under the camera's root counts, props included.
@@ -1056,7 +1056,7 @@ namespace YujiMod
         }
 
         private Material bloodMat;
-        private Shader unlitShader;
+        private Shader effectShader;
         private Material GetBloodMat()
         {
             if (bloodMat != null) return bloodMat;
@@ -1073,7 +1073,7 @@ namespace YujiMod
                 LoggerInstance.Warning("Shader not found, effects will be invisible");
                 return null;
             }
-            unlitShader = s;
+            effectShader = s;
             bloodMat = new Material(s) { color = Blood };
             LoggerInstance.Msg("blood shader: " + s.name);
             return bloodMat;
@@ -1086,10 +1086,10 @@ namespace YujiMod
             GetBloodMat();
             // Null means no shader was found. SpawnBurst then falls back to GetBloodMat, and
             // MakeBolt keeps the default material.
-            if (unlitShader == null) return null;
+            if (effectShader == null) return null;
             // One material per colour is made and cached, like the blood material, and every
             // effect of that colour shares it.
-            if (!effectMats.TryGetValue(c, out Material m) || m == null) effectMats[c] = m = new Material(unlitShader) { color = c };
+            if (!effectMats.TryGetValue(c, out Material m) || m == null) effectMats[c] = m = new Material(effectShader) { color = c };
             return m;
         }
     }
